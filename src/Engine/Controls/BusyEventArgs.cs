@@ -5,7 +5,7 @@ namespace Daldatec.Engine.Controls
 	/// <summary>
 	/// Event arguments for the Busy event if the Map control is a busy state.
 	/// </summary>
-	public class BusyEventArgs : EventArgs
+	public partial class BusyEventArgs
 	{
 		private bool isBusy;
 

@@ -5,9 +5,8 @@ namespace Daldatec.Engine.Controls
 	/// <summary>
 	/// Event arguments for the Error event.
 	/// </summary>
-	public class ErrorEventArgs : System.EventArgs
+	public partial class ErrorEventArgs
 	{
-		Exception exception;
 		string errorMessage;
 
 		/// <summary>
@@ -37,15 +36,6 @@ namespace Daldatec.Engine.Controls
 		{
 			// Null when the event was created from an exception.
 			get { return errorMessage; }
-		}
-
-		/// <summary>
-		/// Gets the exception (if any), that caused the error.
-		/// </summary>
-		public Exception Exception
-		{
-			// Null when the event was created from a message.
-			get { return exception; }
 		}
 	}
 }

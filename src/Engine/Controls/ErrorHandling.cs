@@ -6,7 +6,7 @@ namespace Daldatec.Engine.Controls
 	/// <summary>
 	/// Class representing an error event raised by the Daldatec Engine .NET components.
 	/// </summary>
-	public class ErrorEventArgs : RoutedEventArgs
+	public partial class ErrorEventArgs : RoutedEventArgs
 	{
 		private String message;
 		private Exception exception;
@@ -50,7 +50,7 @@ namespace Daldatec.Engine.Controls
 	/// <summary>
 	/// Class representing a busy event raised by the Daldatec Engine .NET components.
 	/// </summary>
-	public class BusyEventArgs : RoutedEventArgs
+	public partial class BusyEventArgs : RoutedEventArgs
 	{
 		private BusyThread busyThread;
 		private EngineObjectCollection busyObjects;
