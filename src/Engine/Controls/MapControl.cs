@@ -190,7 +190,8 @@ namespace Daldatec.Engine.Controls
 			if (tool != null)
 			{
 				DateTime nowTime = DateTime.UtcNow;
-				int milliseconds = (nowTime - lastUpdateTimerTimestamp).Milliseconds;
+				int milliseconds = (int)(nowTime - lastUpdateTimerTimestamp).TotalMilliseconds;
+				lastUpdateTimerTimestamp = nowTime;
 				tool.OnTimer(milliseconds);
 			}
 
