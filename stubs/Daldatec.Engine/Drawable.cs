@@ -75,7 +75,7 @@ namespace Daldatec.Engine
 		{
 			get
 			{
-				int length = Math.Max(this.Width, 0) * Math.Max(this.Height, 0);
+				int length = this.Width * this.Height;
 				if (this.pixels.Length != length)
 					this.pixels = new int[length];
 				return this.pixels;
