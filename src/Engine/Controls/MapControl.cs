@@ -116,7 +116,10 @@ namespace Daldatec.Engine.Controls
 			{
 				VerifyAccess();
 
-				// Setting the interval always starts the timer, even if it was disabled.
+				// Setting the interval always starts the timer, even if it was disabled; a stopped
+				// timer gets a fresh elapsed-time base, as in UpdateTimerEnabled.
+				if (!updateTimer.IsEnabled)
+					lastUpdateTimerTimestamp = DateTime.UtcNow;
 				updateTimer.Stop();
 				updateTimer.Interval = TimeSpan.FromMilliseconds(value);
 				updateTimer.Start();
@@ -157,6 +160,10 @@ namespace Daldatec.Engine.Controls
 		private void OnSizeChanged(object sender, SizeChangedEventArgs e)
 		{
 			lastSizeChangedTimestamp = System.Environment.TickCount;
+			// The resize timer acts only while rendering, so rendering that stopped at a size
+			// under one pixel starts again here.
+			if (view != null && !IsRendering)
+				BeginRendering();
 		}
 
 		private void OnResizeTimerTick(object sender, EventArgs e)
@@ -589,10 +596,10 @@ namespace Daldatec.Engine.Controls
 								// stops rendering from starting.
 								if (Background == null || Background.GetType() != typeof(ImageBrush))
 								{
-									// Rendering needs a non-zero surface. At zero size nothing
-									// starts here, and the resize timer acts only while rendering
-									// is on.
-									if (0 < ActualHeight && 0 < ActualWidth)
+									// Rendering needs a surface of at least one pixel each way,
+									// as the proxies truncate the size. Below that nothing starts
+									// here, and OnSizeChanged starts it once the control grows.
+									if (1 <= ActualHeight && 1 <= ActualWidth)
 									{
 										drawableProxy.BeginRendering();
 

@@ -105,8 +105,8 @@ namespace Daldatec.Internal.Engine.Controls
 
 				GetSystemDpi(out dpiX, out dpiY);
 
-				// A zero width or height here makes WriteableBitmap throw, as can happen before
-				// layout.
+				// A zero width or height would make WriteableBitmap throw; MapControl begins
+				// rendering only at one pixel or more each way.
 				this.bitmap = new WriteableBitmap(
 					(int)windowSize.Width, (int)windowSize.Height, dpiX, dpiY, PixelFormats.Bgr32, null);
 
