@@ -161,9 +161,8 @@ namespace Daldatec.Engine.Controls
 		{
 			lastSizeChangedTimestamp = System.Environment.TickCount;
 			// The resize timer acts only while rendering, so rendering that stopped at a size
-			// under one pixel starts again here.
-			if (view != null && !IsRendering)
-				BeginRendering();
+			// under one pixel starts again here; BeginRendering does nothing while rendering.
+			BeginRendering();
 		}
 
 		private void OnResizeTimerTick(object sender, EventArgs e)
