@@ -59,24 +59,24 @@ namespace Daldatec.Internal.Engine.Controls
 
 			// A zero or negative control size, as before the first layout, falls back to the view
 			// drawable's size; for example 0 x 600 becomes the view's width x 600.
-			BitmapDrawable dx = new BitmapDrawable(
+			BitmapDrawable bitmapDrawable = new BitmapDrawable(
 				windowSize.Width > 0 ? (int)windowSize.Width : viewDrawable.Width,
 				windowSize.Height > 0 ? (int)windowSize.Height : viewDrawable.Height,
 				renderer);
 
 			// Copy drawable settings
-			dx.Background = viewDrawable.Background;
-			dx.FadeFrames = viewDrawable.FadeFrames;
-			dx.FogColor = viewDrawable.FogColor;
-			dx.FogDensity = viewDrawable.FogDensity;
-			dx.SkyboxFileName = viewDrawable.SkyboxFileName;
-			dx.SkyboxPath = viewDrawable.SkyboxPath;
-			dx.Wireframe = viewDrawable.Wireframe;
+			bitmapDrawable.Background = viewDrawable.Background;
+			bitmapDrawable.FadeFrames = viewDrawable.FadeFrames;
+			bitmapDrawable.FogColor = viewDrawable.FogColor;
+			bitmapDrawable.FogDensity = viewDrawable.FogDensity;
+			bitmapDrawable.SkyboxFileName = viewDrawable.SkyboxFileName;
+			bitmapDrawable.SkyboxPath = viewDrawable.SkyboxPath;
+			bitmapDrawable.Wireframe = viewDrawable.Wireframe;
 
 			// The view is pointed at the new drawable, so the engine renders into a surface this
 			// proxy can present.
-			this.drawable = dx;
-			view.Drawable = dx;
+			this.drawable = bitmapDrawable;
+			view.Drawable = bitmapDrawable;
 
 			// Hook the image source's events.
 			d3dImage.IsFrontBufferAvailableChanged += this.OnIsFrontBufferAvailableChanged;

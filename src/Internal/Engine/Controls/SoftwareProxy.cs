@@ -49,24 +49,24 @@ namespace Daldatec.Internal.Engine.Controls
 			System.Windows.Size windowSize = MapControl.ActualSize;
 
 			// A zero or negative control size falls back to the view drawable's size.
-			BitmapDrawable dx = new BitmapDrawable(
+			BitmapDrawable bitmapDrawable = new BitmapDrawable(
 				windowSize.Width > 0 ? (int)windowSize.Width : viewDrawable.Width,
 				windowSize.Height > 0 ? (int)windowSize.Height : viewDrawable.Height,
 				Daldatec.Engine.Renderer.Software);
 
 			// Copy drawable settings
-			dx.Background = viewDrawable.Background;
-			dx.FadeFrames = viewDrawable.FadeFrames;
-			dx.FogColor = viewDrawable.FogColor;
-			dx.FogDensity = viewDrawable.FogDensity;
-			dx.SkyboxFileName = viewDrawable.SkyboxFileName;
-			dx.SkyboxPath = viewDrawable.SkyboxPath;
-			dx.Wireframe = viewDrawable.Wireframe;
+			bitmapDrawable.Background = viewDrawable.Background;
+			bitmapDrawable.FadeFrames = viewDrawable.FadeFrames;
+			bitmapDrawable.FogColor = viewDrawable.FogColor;
+			bitmapDrawable.FogDensity = viewDrawable.FogDensity;
+			bitmapDrawable.SkyboxFileName = viewDrawable.SkyboxFileName;
+			bitmapDrawable.SkyboxPath = viewDrawable.SkyboxPath;
+			bitmapDrawable.Wireframe = viewDrawable.Wireframe;
 
-			this.drawable = dx;
+			this.drawable = bitmapDrawable;
 			// The view renders into this drawable from now on; its pixels are copied into the WPF
 			// bitmap each frame.
-			view.Drawable = dx;
+			view.Drawable = bitmapDrawable;
 		}
 		#endregion
 
