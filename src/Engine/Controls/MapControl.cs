@@ -405,7 +405,7 @@ namespace Daldatec.Engine.Controls
 					// DisconnectTool does not clear the tool field, so the tool is read first and
 					// reconnected to the new view. Setting View to null leaves the tool stored but
 					// not connected.
-					ITool newTool = Tool;
+					ITool currentTool = Tool;
 
 					DisconnectTool();
 					DisconnectView();
@@ -413,7 +413,7 @@ namespace Daldatec.Engine.Controls
 					if (value != null)
 					{
 						ConnectView(value);
- 						ConnectTool(newTool);
+ 						ConnectTool(currentTool);
 					}
 				}
 			}
